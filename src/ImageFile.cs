@@ -1,7 +1,5 @@
 namespace ValheimGifPosters;
 
-internal enum ImageKind { Unknown, Gif, Png, Jpeg }
-
 internal static class ImageFile
 {
     /// <summary>

@@ -83,7 +83,7 @@ public sealed class Plugin : BaseUnityPlugin
         PrefabManager.OnVanillaPrefabsAvailable -= RegisterPoster;
         // Unpatching and clearing the caches lets the plugin unload without leaving textures,
         // players or downloads alive.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         GifCache.Clear();
         PosterVideo.Clear();
         VideoCache.Clear();
