@@ -83,7 +83,9 @@ public class Sign : MonoBehaviour, TextReceiver
     public TextMeshProUGUI m_textWidget;
     public int m_characterLimit = 50;
     private ZNetView m_nview;
+#pragma warning disable CS0414 // read by the plug-in through reflection
     private bool m_isViewable;
+#pragma warning restore CS0414
 
     private void Awake()
     {
