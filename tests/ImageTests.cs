@@ -66,11 +66,11 @@ public sealed class ImageTests : WorldTest
     public void LoadFailuresShowAsStatusAndADroppedFailureRetries()
     {
         byte[] huge = Media.Png(1, 1);
-        huge[17] = 0x13; huge[18] = 0x88;
+        huge[18] = 0x13; huge[19] = 0x88;
         Sign text = Place(Web.Serve("note.png", "not an image"u8.ToArray(), "text/plain"), -2);
         Sign missing = Place(Web.Root + "gone.png");
         Sign big = Place(Web.Serve("huge.png", huge), 2);
-        RunUntil(() => new[] { text, missing, big }.All(p => Status(p).EndsWith('.') && !Status(p).EndsWith("...")));
+        RunUntil(() => new[] { text, missing, big }.All(Settled));
         Assert.Equal("URL must point directly to a GIF, PNG, or JPEG (max 16 MiB).", Status(text));
         Assert.Equal("Could not download the image.", Status(missing));
         Assert.Equal("Image dimensions are invalid or exceed 4096 x 4096.", Status(big));

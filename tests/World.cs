@@ -68,6 +68,7 @@ public abstract class WorldTest : IDisposable
     internal static RawImage Surface(Sign poster) => poster.GetComponentsInChildren<RawImage>(true).FirstOrDefault(i => i.gameObject.name == "Image surface");
     internal static Texture Shown(Sign poster) => Surface(poster) is { enabled: true } surface ? surface.texture : null;
     internal static string Status(Sign poster) => poster.GetComponent<GifPoster>().Status;
+    internal static bool Settled(Sign poster) => Status(poster) is { Length: > 0 } status && !status.EndsWith("...");
     internal static string LastShown => Host.Shown[^1];
 
     public void Dispose()
