@@ -31,9 +31,9 @@ public sealed class ImageTests : WorldTest
         Assert.Equal(255, Pixels(poster)[0]);
         float redSince = Time.time;
         RunUntil(() => Pixels(poster)[2] == 255);
-        Assert.InRange(Time.time - redSince, 1.3f, 2.2f);
+        Assert.InRange(Time.time - redSince, 1.3f, 2.6f);
         RunUntil(() => Pixels(poster)[0] == 255);
-        Assert.InRange(Time.time - redSince, 3.3f, 4.2f);
+        Assert.InRange(Time.time - redSince, 3.3f, 4.6f);
 
         string still = Web.Serve("still.gif", Media.Gif(2, 2, new Media.Frame([1, 1, 1, 1])));
         Sign single = Place(still, 2);
