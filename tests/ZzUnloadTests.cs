@@ -20,7 +20,7 @@ public sealed class ZzUnloadTests : WorldTest
 
         UnityEngine.Object.Destroy(Loader);
         Host.Step(0);
-        Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Sign), nameof(Sign.Interact)))?.Owners.FirstOrDefault(o => o == Plugin.Guid));
+        Assert.DoesNotContain(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(Sign), nameof(Sign.Interact)))?.Owners ?? []);
         Assert.True(Host.Use(image));
         Assert.Equal("Prompt: Write on the sign [" + Web.Root + "last.png]", LastShown);
         Host.Type("");
