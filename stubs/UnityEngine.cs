@@ -336,7 +336,12 @@ namespace UnityEngine
         {
             foreach (GameObject g in root.Tree(false).ToArray())
                 foreach (Component component in g.components.ToArray())
-                    if (component.awake && component is not Behaviour { enabled: false }) Send(component, "OnDisable");
+                    Deactivate(component);
+        }
+
+        private static void Deactivate(Component component)
+        {
+            if (component.awake && component is not Behaviour { enabled: false }) Send(component, "OnDisable");
         }
 
         internal static void Step(float seconds)
@@ -377,7 +382,7 @@ namespace UnityEngine
             }
             else if (doomed is Component component)
             {
-                if (component.awake && component.gameObject.activeInHierarchy && component is not Behaviour { enabled: false }) Send(component, "OnDisable");
+                if (component.gameObject.activeInHierarchy) Deactivate(component);
                 Remove(component);
                 component.gameObject.components.Remove(component);
             }
