@@ -183,7 +183,7 @@ namespace ValheimGifPosters
                 // decoding, so a later Acquire starts fresh.
                 if (entry.RefCount == 0)
                 {
-                    Entries.Remove(entry.Url);
+                    Evict(entry);
                     yield break;
                 }
                 try
@@ -226,7 +226,7 @@ namespace ValheimGifPosters
         {
             if (entry.RefCount == 0)
             {
-                Entries.Remove(entry.Url);
+                Evict(entry);
                 return;
             }
             if (!ImageFile.TryGetStaticSize(data, kind, out int width, out int height))
