@@ -1,7 +1,5 @@
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
