@@ -10,7 +10,7 @@ namespace ValheimGifPosters;
 /// </summary>
 public sealed class GifPoster : MonoBehaviour, TextReceiver
 {
-    private const float ViewDistance = 28f;
+    internal const float ViewDistance = 28f;
     private const string ScaleKey = "velvaza_gif_poster_scale100";
     private const string LegacySizeKey = "velvaza_gif_poster_size";
     private const string SetScaleRpc = "DraneLixGifPosterSetScale";
@@ -28,7 +28,7 @@ public sealed class GifPoster : MonoBehaviour, TextReceiver
     private Vector3 _originalScale;
     private Collider[] _colliders = [];
     private int _scalePercent = PosterScale.DefaultPercent;
-    private int _volumePercent = 50;
+    private int _volumePercent = PosterVolume.DefaultPercent;
     private bool _editingVolume;
     /// <summary>
     /// Video status takes precedence; the image entry's status shows only when no video exists.
@@ -244,8 +244,8 @@ public sealed class GifPoster : MonoBehaviour, TextReceiver
     private static int ReadVolume(ZDO zdo)
     {
         // A missing or out-of-range stored volume falls back to 50%.
-        int percent = zdo.GetInt(VolumeKey, 50);
-        return PosterVolume.IsValid(percent) ? percent : 50;
+        int percent = zdo.GetInt(VolumeKey, PosterVolume.DefaultPercent);
+        return PosterVolume.IsValid(percent) ? percent : PosterVolume.DefaultPercent;
     }
 
     private static int ReadScale(ZDO zdo)

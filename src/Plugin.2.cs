@@ -47,7 +47,7 @@ internal static class PosterInteractPatch
             return false;
         }
         if (TextInput.instance == null) return false;
-        TextInput.instance.RequestText(__instance, "Paste a direct image or video URL", 1024);
+        TextInput.instance.RequestText(__instance, "Paste a direct image or video URL", GifUrl.MaxLength);
         __result = true;
         return false;
     }

@@ -49,7 +49,7 @@ internal sealed class PosterVideo : IDisposable
         _audio.rolloffMode = AudioRolloffMode.Linear;
         // Linear rolloff to 28 units matches the poster's view distance, so audio fades out where
         // loading stops.
-        _audio.minDistance = 2; _audio.maxDistance = 28; _audio.dopplerLevel = 0;
+        _audio.minDistance = 2; _audio.maxDistance = GifPoster.ViewDistance; _audio.dopplerLevel = 0;
         _audio.bypassReverbZones = true; _audio.reverbZoneMix = 0;
         _audio.bypassListenerEffects = true; _audio.bypassEffects = true; _audio.volume = volume / 100f;
         _player.playOnAwake = false;
