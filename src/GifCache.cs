@@ -93,7 +93,7 @@ namespace ValheimGifPosters
                     Fail(entry, "Could not decode the next GIF frame.");
                     continue;
                 }
-                GifFrame next = entry.PendingFrame == null ? null : entry.PendingFrame.Result;
+                GifFrame next = entry.PendingFrame.Result;
                 if (next == null)
                 {
                     // A null result means a one-frame GIF; with no pending decode the entry drops
@@ -131,10 +131,9 @@ namespace ValheimGifPosters
                 UnityWebRequestAsyncOperation operation = request.SendWebRequest();
                 while (!operation.isDone)
                 {
-                    ulong declaredLength;
                     // A declared Content-Length over the limit stops the transfer before the body
                     // arrives; downloadedBytes also catches servers that send no length.
-                    bool declaredTooLarge = ulong.TryParse(request.GetResponseHeader("Content-Length"), out declaredLength) && declaredLength > MaxDownloadBytes;
+                    bool declaredTooLarge = ulong.TryParse(request.GetResponseHeader("Content-Length"), out ulong declaredLength) && declaredLength > MaxDownloadBytes;
                     // Once every poster has released the entry the download is aborted instead of
                     // finishing for nobody.
                     if (entry.RefCount == 0 || request.downloadedBytes > MaxDownloadBytes || declaredTooLarge)

@@ -113,15 +113,14 @@ internal static class VideoCache
     internal static Entry? Acquire(string url)
     {
         if (_closed) return null;
-        string key = url;
-        if (!Entries.TryGetValue(key, out Entry entry))
+        if (!Entries.TryGetValue(url, out Entry entry))
         {
             // Makes room before adding a new URL; when all eight entries are still referenced,
             // null is returned and no download starts.
             Prune(true);
             if (Entries.Count >= 8) return null;
-            entry = new Entry(key);
-            Entries.Add(key, entry);
+            entry = new Entry(url);
+            Entries.Add(url, entry);
             bool allowHttp = Plugin.AllowHttp.Value;
             // The status callback runs on a worker thread, which is why Status is volatile.
             entry.File = Task.Run(() => VideoFiles.PrepareAsync(url, DirectoryPath, allowHttp, value => entry.Status = value, entry.Cancellation.Token));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Video;
 
@@ -154,5 +155,5 @@ internal sealed class PosterVideo : IDisposable
     /// <summary>
     /// Iterates a copy because Dispose removes each video from the set.
     /// </summary>
-    internal static void Clear() { foreach (PosterVideo active in System.Linq.Enumerable.ToArray(Instances)) active.Dispose(); }
+    internal static void Clear() { foreach (PosterVideo active in Instances.ToArray()) active.Dispose(); }
 }
