@@ -57,14 +57,14 @@ public sealed class Plugin : BaseUnityPlugin
         // Clones the vanilla sign, so the poster inherits its ZNetView, Sign text input and
         // colliders.
         CustomPiece poster = new CustomPiece(PrefabName, "sign", config);
-        Sign text = poster.PiecePrefab.GetComponent<Sign>();
-        if (text == null)
+        Sign sign = poster.PiecePrefab.GetComponent<Sign>();
+        if (sign == null)
         {
             Logger.LogError("The vanilla sign prefab has no Sign component; poster was not registered.");
             return;
         }
         // Long enough for direct Discord/Tenor image URLs while staying below ZDO string limits.
-        text.m_characterLimit = GifUrl.MaxLength;
+        sign.m_characterLimit = GifUrl.MaxLength;
         // The RawImage surface and RPC handlers live in this component; without it the piece is
         // only a plain sign.
         poster.PiecePrefab.AddComponent<GifPoster>();
